@@ -391,7 +391,7 @@ namespace Zalvovan.DnpStudio
         public static Dictionary<string, object> Ok() { return new Dictionary<string, object> { { "ok", true } }; }
         public static Dictionary<string, object> Err(string m) { return new Dictionary<string, object> { { "ok", false }, { "error", m } }; }
 
-        static string Str(Dictionary<string, object> o, string k, string d)
+        public static string Str(Dictionary<string, object> o, string k, string d)
         {
             object v; if (o == null || !o.TryGetValue(k, out v) || v == null) return d; return v.ToString();
         }
@@ -406,7 +406,7 @@ namespace Zalvovan.DnpStudio
             // Only real JSON booleans count; the string "true" gives the default.
             object v; if (o == null || !o.TryGetValue(k, out v) || !(v is bool)) return d; return (bool)v;
         }
-        static List<object> List(Dictionary<string, object> o, string k)
+        public static List<object> List(Dictionary<string, object> o, string k)
         {
             object v;
             var ls = new List<object>();

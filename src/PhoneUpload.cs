@@ -84,12 +84,11 @@ namespace Zalvovan.DnpStudio {
    if (method != "POST" || path != "/upload") { App.Send(s, 404, "text/plain", new byte[0]); return; }
    Dictionary<string, object> p;
    try { p = App.Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body)); } catch { App.SendJson(s, App.Err("数据格式错误")); return; }
-   object o;
-   string name = p != null && p.TryGetValue("name", out o) && o != null ? o.ToString() : "";
+   string name = App.Str(p, "name", "");
    string ext = Path.GetExtension(name).ToLowerInvariant();
    if (ext != ".jpg" && ext != ".jpeg" && ext != ".png") { App.SendJson(s, App.Err("只能上传 jpg / png 照片")); return; }
    try {
-    byte[] data = App.DataUrl(p.TryGetValue("data", out o) && o != null ? o.ToString() : "");
+    byte[] data = App.DataUrl(App.Str(p, "data", ""));
     lock (sync) {
      int n;
      counts.TryGetValue(ip, out n);
@@ -111,13 +110,11 @@ namespace Zalvovan.DnpStudio {
 
   public static object Delete(Dictionary<string, object> body) {
    int c = 0;
-   object o;
-   if (body.TryGetValue("names", out o) && o is System.Collections.IEnumerable && !(o is string))
-    foreach (object x in (System.Collections.IEnumerable)o) {
-     string f = FilePath(x.ToString());
-     if (f != null) { File.Delete(f); c++; }
-     lock (sync) items.RemoveAll(delegate (Dictionary<string, object> i) { return (string)i["name"] == Path.GetFileName(x.ToString()); });
-    }
+   foreach (object x in App.List(body, "names")) {
+    string name = Path.GetFileName(x.ToString()), f = FilePath(name);
+    if (f != null) { File.Delete(f); c++; }
+    lock (sync) items.RemoveAll(delegate (Dictionary<string, object> i) { return (string)i["name"] == name; });
+   }
    var r = App.Ok(); r["deleted"] = c; return r;
   }
 
@@ -134,8 +131,7 @@ namespace Zalvovan.DnpStudio {
   }
 
   public static object Block(Dictionary<string, object> body) {
-   object o;
-   string ip = body.TryGetValue("ip", out o) && o != null ? o.ToString().Trim() : "";
+   string ip = App.Str(body, "ip", "").Trim();
    if (ip.Length == 0) return App.Err("没有要拉黑的地址");
    lock (sync) blocked.Add(ip);
    return App.Ok();
