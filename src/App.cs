@@ -259,9 +259,9 @@ namespace Zalvovan.DnpStudio
                     // that resolves to this machine gets 403.
                     if (host == null || (!host.StartsWith("127.0.0.1:") && !host.StartsWith("localhost:")))
                     { Send(ns, 403, "text/plain", Encoding.UTF8.GetBytes("forbidden")); return; }
-                    // Requests from other web origins are refused. A missing Origin or the literal
-                    // "null" is let through.
-                    if (origin != null && origin != "null" && !origin.StartsWith("http://127.0.0.1:") && !origin.StartsWith("http://localhost:"))
+                    // Requests from other web origins, the opaque "null" included, are refused. A
+                    // missing Origin is let through.
+                    if (origin != null && !origin.StartsWith("http://127.0.0.1:") && !origin.StartsWith("http://localhost:"))
                     { Send(ns, 403, "text/plain", Encoding.UTF8.GetBytes("forbidden")); return; }
                     string path = rawTarget, query = "";
                     int q = rawTarget.IndexOf('?');

@@ -55,8 +55,10 @@ namespace Zalvovan.DnpStudio {
   }
 
   public static object Start(Dictionary<string, object> body) {
-   // Shuts down any previous watcher first so two watchers never feed the same queue.
+   // Shuts down any previous watcher and waits for its worker first, so two watchers never feed
+   // the same queue and two workers never draw the shared overlays at once.
    Stop();
+   if (worker != null) worker.Join();
    object o;
    string dir = body.TryGetValue("folder", out o) && o != null ? o.ToString() : null;
    if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return App.Err("请先选择一个存在的文件夹");
@@ -66,6 +68,8 @@ namespace Zalvovan.DnpStudio {
    // Copies are clamped to 1..20; a non-numeric value throws.
    copies = body.TryGetValue("copies", out o) && o != null ? System.Math.Max(1, System.Math.Min(20, Convert.ToInt32(o))) : 1;
    autoPrint = body.TryGetValue("autoPrint", out o) && o is bool && (bool)o;
+   if (overlayL != null) overlayL.Dispose();
+   if (overlayP != null) overlayP.Dispose();
    overlayL = FromDataUrl(body.TryGetValue("overlayL", out o) && o != null ? o.ToString() : null);
    overlayP = FromDataUrl(body.TryGetValue("overlayP", out o) && o != null ? o.ToString() : null);
    rectL = body.TryGetValue("rectL", out o) ? Rect(o) : RectangleF.Empty;

@@ -121,9 +121,10 @@ namespace Zalvovan.DnpStudio {
    bmp.SetResolution(300f, 300f);
    ImageCodecInfo codec = null;
    foreach (ImageCodecInfo c in ImageCodecInfo.GetImageEncoders()) if (c.MimeType == "image/jpeg") codec = c;
-   var ep = new EncoderParameters(1);
-   ep.Param[0] = new EncoderParameter(Encoder.Quality, 95L);
-   bmp.Save(path, codec, ep);
+   using (var ep = new EncoderParameters(1)) {
+    ep.Param[0] = new EncoderParameter(Encoder.Quality, 95L);
+    bmp.Save(path, codec, ep);
+   }
   }
  }
 }

@@ -272,6 +272,7 @@ namespace Tests
         {
             Assert.Equal(403, Call(app.Port, "GET", "/api/info", null, "Host: example.com\r\n").Code);
             Assert.Equal(403, Call(app.Port, "POST", "/api/ping", "{}", "Origin: http://example.com\r\n").Code);
+            Assert.Equal(403, Call(app.Port, "POST", "/api/ping", "{}", "Origin: null\r\n").Code);
             Assert.Equal(413, Call(app.Port, "POST", "/api/ping", null, "Content-Length: 500000000\r\n").Code);
             var r = Call(app.Port, "POST", "/api/print", "{不是").Json;
             Assert.False((bool)r["ok"]);
