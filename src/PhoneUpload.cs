@@ -124,7 +124,7 @@ namespace Zalvovan.DnpStudio {
 
   public static object Config(Dictionary<string, object> body) {
    object o;
-   // A value that is not a whole number throws, and App.Route answers the error.
+   // A non-numeric value throws, and App.Route answers the error; 2.5 is rounded to 2.
    int l = body.TryGetValue("limit", out o) && o != null ? Convert.ToInt32(o) : 0;
    lock (sync) limit = l;
    return App.Ok();
