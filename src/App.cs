@@ -28,7 +28,7 @@ namespace Zalvovan.DnpStudio
         /// The length limit is raised to int.MaxValue because request bodies carry whole images as
         /// base64.
         /// </summary>
-        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647, RecursionLimit = 64 };
+        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 64 };
         static readonly object logLock = new object();
 
         [STAThread]
@@ -238,16 +238,16 @@ namespace Zalvovan.DnpStudio
                     if (lan)
                     {
                         // 手机上传通道：校验在 PhoneUpload 里做，且不套用仅限本机的 Host 校验
-                        byte[] lb = new byte[clen];
+                        byte[] lanBody = new byte[clen];
                         int lgot = 0;
-                        while (lgot < clen) { int n2 = ns.Read(lb, lgot, (int)Math.Min(clen - lgot, 1048576)); if (n2 <= 0) break; lgot += n2; }
-                        string tgt = rawTarget, lq2 = ""; int lq = tgt.IndexOf('?');
-                        if (lq >= 0) { lq2 = tgt.Substring(lq + 1); tgt = tgt.Substring(0, lq); }
-                        string rip = "";
+                        while (lgot < clen) { int n2 = ns.Read(lanBody, lgot, (int)Math.Min(clen - lgot, 1048576)); if (n2 <= 0) break; lgot += n2; }
+                        string lanPath = rawTarget, lanQuery = ""; int lq = lanPath.IndexOf('?');
+                        if (lq >= 0) { lanQuery = lanPath.Substring(lq + 1); lanPath = lanPath.Substring(0, lq); }
+                        string remoteIp = "";
                         // The remote address is passed on for PhoneUpload. It stays empty if it
                         // can't be read.
-                        try { rip = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString(); } catch { }
-                        PhoneUpload.Route(ns, method, Uri.UnescapeDataString(tgt), lq2, headers, lb, rip);
+                        try { remoteIp = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString(); } catch { }
+                        PhoneUpload.Route(ns, method, Uri.UnescapeDataString(lanPath), lanQuery, headers, lanBody, remoteIp);
                         return;
                     }
                     byte[] body = new byte[clen];
@@ -442,10 +442,10 @@ namespace Zalvovan.DnpStudio
             var prs = new List<object>();
             foreach (string n in PrinterSettings.InstalledPrinters)
             {
-                string lo = n.ToUpperInvariant();
+                string upper = n.ToUpperInvariant();
                 // Printers are classed as DNP by substrings in the upper-cased name. Paper lists
                 // are queried only for those.
-                bool dnp = lo.Contains("DS-") || lo.Contains("DNP") || lo.Contains("DS40") || lo.Contains("DS80") || lo.Contains("RX1") || lo.Contains("DS620") || lo.Contains("DS820") || lo.Contains("QW410");
+                bool dnp = upper.Contains("DS-") || upper.Contains("DNP") || upper.Contains("DS40") || upper.Contains("DS80") || upper.Contains("RX1") || upper.Contains("DS620") || upper.Contains("DS820") || upper.Contains("QW410");
                 var papers = new List<string>();
                 if (dnp)
                 {
@@ -494,9 +494,9 @@ namespace Zalvovan.DnpStudio
             int copies = Math.Max(1, Math.Min(50, Int(p, "copies", 1)));
             var names = List(p, "names");
             var files = new List<string>();
-            var f4 = new List<string>();
-            var f462 = new List<string>();
-            var f468 = new List<string>();
+            var f64 = new List<string>();
+            var f64x2 = new List<string>();
+            var f68 = new List<string>();
             foreach (object o in names)
             {
                 string f = Path.Combine(HistoryDir, Path.GetFileName(o.ToString()));
@@ -504,7 +504,7 @@ namespace Zalvovan.DnpStudio
                 {
                     string nm = Path.GetFileName(f);
                     // Names with neither tag, including "-64-", go to the 6×4 batch.
-                    if (nm.Contains("-x2-")) f462.Add(f); else if (nm.Contains("-68-")) f468.Add(f); else f4.Add(f);
+                    if (nm.Contains("-x2-")) f64x2.Add(f); else if (nm.Contains("-68-")) f68.Add(f); else f64.Add(f);
                     files.Add(f);
                 }
             }
@@ -515,9 +515,9 @@ namespace Zalvovan.DnpStudio
             string err = null;
             // Batches run in the order 6×4, 6×4 x 2, 6×8 and stop at the first error. Batches
             // already sent are not undone.
-            if (f4.Count > 0) err = Printing.PrintFiles(printer, "(6x4)", copies, f4, "ZALVOVAN 补印");
-            if (err == null && f462.Count > 0) err = Printing.PrintFiles(printer, "(6x4) x 2", copies, f462, "ZALVOVAN 补印");
-            if (err == null && f468.Count > 0) err = Printing.PrintFiles(printer, "(6x8)", copies, f468, "ZALVOVAN 补印");
+            if (f64.Count > 0) err = Printing.PrintFiles(printer, "(6x4)", copies, f64, "ZALVOVAN 补印");
+            if (err == null && f64x2.Count > 0) err = Printing.PrintFiles(printer, "(6x4) x 2", copies, f64x2, "ZALVOVAN 补印");
+            if (err == null && f68.Count > 0) err = Printing.PrintFiles(printer, "(6x8)", copies, f68, "ZALVOVAN 补印");
             if (err != null) return Err(err);
             var r = Ok(); r["pages"] = files.Count * copies;
             return r;
