@@ -66,7 +66,7 @@ namespace Zalvovan.DnpStudio {
    printer = body.TryGetValue("printer", out o) && o != null ? o.ToString() : "";
    paper = "(6x4)";
    // Copies are clamped to 1..20; a non-numeric value throws.
-   copies = body.TryGetValue("copies", out o) && o != null ? System.Math.Max(1, System.Math.Min(20, Convert.ToInt32(o))) : 1;
+   copies = body.TryGetValue("copies", out o) && o != null ? Math.Max(1, Math.Min(20, Convert.ToInt32(o))) : 1;
    autoPrint = body.TryGetValue("autoPrint", out o) && o is bool && (bool)o;
    if (overlayL != null) overlayL.Dispose();
    if (overlayP != null) overlayP.Dispose();
@@ -125,26 +125,25 @@ namespace Zalvovan.DnpStudio {
     if (f == null) { Thread.Sleep(300); continue; }
     try {
      if (!WaitReady(f)) { AddLog("跳过（文件打不开）：" + Path.GetFileName(f)); continue; }
-     string out1, size;
+     string outPath, size;
      using (Bitmap photo = Printing.LoadOriented(f))
      using (Bitmap bmp = Compose(photo)) {
       // The default canvas (1844 px) stays on 6x4; an overlay whose longer side is over 2000 px
       // switches to 6x8.
       bool big = Math.Max(bmp.Width, bmp.Height) > 2000;
       size = big ? "(6x8)" : paper;
-      string today = App.HistoryDir;
-      out1 = Path.Combine(today, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + (big ? "-68-活动-" : "-64-活动-") + App.SafeName(Path.GetFileNameWithoutExtension(f), 30) + ".jpg");
-      Printing.SaveJpeg(bmp, out1);
+      outPath = Path.Combine(App.HistoryDir, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + (big ? "-68-活动-" : "-64-活动-") + App.SafeName(Path.GetFileNameWithoutExtension(f), 30) + ".jpg");
+      Printing.SaveJpeg(bmp, outPath);
      }
      string err = null;
-     if (autoPrint) err = Printing.PrintFiles(printer, size, copies, new List<string> { out1 }, "ZALVOVAN 活动");
+     if (autoPrint) err = Printing.PrintFiles(printer, size, copies, new List<string> { outPath }, "ZALVOVAN 活动");
      string moveTo = Path.Combine(Folder, "已打印", Path.GetFileName(f));
      if (File.Exists(moveTo)) moveTo = Path.Combine(Folder, "已打印", Path.GetFileNameWithoutExtension(f) + "-" + DateTime.Now.ToString("HHmmssfff") + Path.GetExtension(f));
      // A failed move is ignored; the path stays in seen, so it is not retried.
      try { File.Move(f, moveTo); } catch { }
      lock (sync) {
       done++;
-      recent.Add("/hist/" + Uri.EscapeDataString(Path.GetFileName(out1)));
+      recent.Add("/hist/" + Uri.EscapeDataString(Path.GetFileName(outPath)));
       if (recent.Count > 24) recent.RemoveAt(0);
      }
      AddLog(err == null ? ((autoPrint ? "已打印：" : "已套框：") + Path.GetFileName(f)) : ("打印失败：" + Path.GetFileName(f) + "（" + err + "）"));
@@ -184,14 +183,12 @@ namespace Zalvovan.DnpStudio {
   }
 
   public static object Status() {
-   List<string> l2, r2;
-   object result;
+   List<string> logLines, recentUrls;
    lock (sync) {
     // Newest first, at most 40 log lines.
-    l2 = new List<string>(log); l2.Reverse(); if (l2.Count > 40) l2 = l2.GetRange(0, 40); r2 = new List<string>(recent); r2.Reverse();
-    result = new Dictionary<string, object>() { { "ok", true }, { "running", running && watcher != null }, { "folder", Folder }, { "done", done }, { "queue", queue.Count }, { "autoPrint", autoPrint }, { "log", l2 }, { "recent", r2 } };
+    logLines = new List<string>(log); logLines.Reverse(); if (logLines.Count > 40) logLines = logLines.GetRange(0, 40); recentUrls = new List<string>(recent); recentUrls.Reverse();
+    return new Dictionary<string, object>() { { "ok", true }, { "running", running && watcher != null }, { "folder", Folder }, { "done", done }, { "queue", queue.Count }, { "autoPrint", autoPrint }, { "log", logLines }, { "recent", recentUrls } };
    }
-   return result;
   }
  }
 }
